@@ -44,18 +44,24 @@ namespace Rennonor.Gif
             set { bgColor = value; }
             get { return bgColor; }
         }
+        public Image PaletteImage
+        {
+            set { paletteImage = value; }
+            get { return paletteImage; }
+        }
 
         /// <summary>
-        /// Copies 256 entries from paletteImage, which is never assigned in this class, so
-        /// paletteImage must be set before this is called.
+        /// Copies 256 entries from PaletteImage, which must be set before this is called.
         /// </summary>
         public Bitmap GetImage()
         {
             Bitmap result = new Bitmap(width, height, PixelFormat.Format8bppIndexed);
+            ColorPalette resultPalette = result.Palette;
 
             for (int i = 0; i <= 255; i++)
-                result.Palette.Entries[i] = paletteImage.Palette.Entries[i];
+                resultPalette.Entries[i] = paletteImage.Palette.Entries[i];
 
+            result.Palette = resultPalette;
             return result;
         }
 
