@@ -137,7 +137,7 @@ namespace Rennonor.Gif
 
             iniroots();
             
-            stream.WriteByte((byte)Math.Max((byte)datadepth, (byte)2));
+            stream.WriteByte(Math.Max((byte)datadepth, (byte)2));
 
             bp.Submit(cc, nbits);
             while (true)

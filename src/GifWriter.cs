@@ -104,7 +104,7 @@ namespace Rennonor.Gif
             bw.Write((byte)0xF7);
 
             // Background color index
-            bw.Write((byte)bgColor);
+            bw.Write(bgColor);
 
             // Pixel aspect ratio
             bw.Write((byte)0);
