@@ -95,7 +95,7 @@ namespace Rennonor.Gif
             pix[freecode] = pixel;
             // The new code has no children and no siblings yet.
             next[freecode] = 0;
-            axon[freecode] = next[freecode];
+            axon[freecode] = 0;
 
             treenode = axon[first];
             if (treenode == 0)
