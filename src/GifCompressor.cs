@@ -146,6 +146,10 @@ namespace Rennonor.Gif
 
                 if (curordinal > nofdata)
                 {
+                    // Reading the final code makes the decoder add one more entry, which can widen
+                    // its codes, so the end code is written at that width.
+                    if (freecode == (1 << nbits))
+                        nbits++;
                     bp.Submit(eoi, nbits);
                     bp.WriteFlush();
                     stream.WriteByte(0x00);
