@@ -144,12 +144,14 @@ namespace Rennonor.Gif
             {
                 weiter();
 
+                // The code width grows when the next code would no longer fit. For example, at 9
+                // bits the width becomes 10 when freecode reaches 512. This also holds after the
+                // final code, which the decoder still adds, so the end code uses the new width.
+                if (freecode == (1 << nbits))
+                    nbits++;
+
                 if (curordinal > nofdata)
                 {
-                    // Reading the final code makes the decoder add one more entry, which can widen
-                    // its codes, so the end code is written at that width.
-                    if (freecode == (1 << nbits))
-                        nbits++;
                     bp.Submit(eoi, nbits);
                     bp.WriteFlush();
                     stream.WriteByte(0x00);
@@ -163,10 +165,6 @@ namespace Rennonor.Gif
                     bp = null;
                     return byteswritten;
                 }
-                // The code width grows when the next code would no longer fit. For example, at 9
-                // bits the width becomes 10 when freecode reaches 512.
-                if (freecode == (1 << nbits))
-                    nbits++;
                 freecode++;
                 // A clear code is sent before the table reaches 4096 entries, so no code exceeds
                 // 12 bits. It is sent at the current width, before the width is reset.
